@@ -165,7 +165,7 @@ namespace HostSwitcher {
                                 noHosts = false;
                             }
                         }
-                    } else if(((StartWithNumberCommented(lstHostFile[i])) || (StartWithNumber(lstHostFile[i]))) && (i - 1 >= 0) && (!lstHostFile[i - 1].StartsWith("# "))) {
+                    } else if(((StartWithNumberCommented(lstHostFile[i])) || (StartWithNumber(lstHostFile[i]))) && (i - 1 < 0 || !lstHostFile[i - 1].StartsWith("# "))) {
                         string hostIP = lstHostFile[i].Replace("#", "");
                         if(hostIP.IndexOf(" ") > -1) {
                             hostIP = hostIP.Substring(0, hostIP.IndexOf(" "));
@@ -308,7 +308,7 @@ namespace HostSwitcher {
 
         /// <summary>
         /// Falls back to the item text when Tag holds no "."; otherwise scans back from the first
-        /// "." to the preceding space and keeps the text after the next space.
+        /// "." to the preceding space and keeps the text up to the next space.
         /// </summary>
         private string GetHostAddress(ToolStripMenuItem menuItem) {
             string hostAddress = menuItem.Text;
@@ -325,7 +325,7 @@ namespace HostSwitcher {
                     }
                     hostAddress = description.Substring(index + 1);
                     if(hostAddress.IndexOf(" ") > -1) {
-                        hostAddress = hostAddress.Substring(hostAddress.IndexOf(" ")).Trim();
+                        hostAddress = hostAddress.Substring(0, hostAddress.IndexOf(" ")).Trim();
                     }
                 }
             } catch(Exception ex) {
