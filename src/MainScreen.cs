@@ -411,7 +411,7 @@ namespace HostSwitcher {
         private void viewHostsToolStripMenuItem_Click(object sender, EventArgs e) {
             try {
                 ProcessStartInfo procInfo = new ProcessStartInfo("notepad.exe");
-                procInfo.Arguments = GetHostsFilename();
+                procInfo.Arguments = "\"" + GetHostsFilename() + "\"";
                 System.Diagnostics.Process.Start(procInfo);
             } catch(Exception ex) {
                 MessageBox.Show("Error showing hosts file: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

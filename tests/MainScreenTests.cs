@@ -146,5 +146,26 @@ namespace HostSwitcher.Tests {
             Assert.Contains(boxTexts, text => text != null && text.StartsWith("Error parsing hosts file"));
             Assert.Equal(new[] { "[No hosts]", "", "", "&View Hosts File", "", "&Exit" }, Items().Select(item => item.Text));
         }
+
+        [Fact]
+        public void ViewHandsTheHostsFileToNotepad() {
+            string recorded = Path.Combine(workDirectory, "argument");
+            File.WriteAllText(Path.Combine(workDirectory, "notepad.exe"), "#!/bin/sh\nprintf '%s' \"$1\" > \"" + recorded + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(workDirectory, "notepad.exe") + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", workDirectory + Path.PathSeparator + path);
+            try {
+                Start("# Dev\n10.0.0.10 dev.test\n");
+                Item("viewHostsToolStripMenuItem").PerformClick();
+                Stopwatch watch = Stopwatch.StartNew();
+                while(!File.Exists(recorded) && watch.ElapsedMilliseconds < 5000) {
+                    System.Threading.Thread.Sleep(50);
+                }
+            } finally {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            Assert.Equal((string)Call("GetHostsFilename"), File.ReadAllText(recorded));
+        }
     }
 }
