@@ -428,6 +428,7 @@ namespace HostSwitcher {
                         UpdateHosts(string.Empty);
                     }
                 }
+                trayHosts.Visible = false;
                 Application.Exit();
             } catch(Exception ex) {
                 MessageBox.Show("Error exitting application: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

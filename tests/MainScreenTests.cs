@@ -167,5 +167,23 @@ namespace HostSwitcher.Tests {
 
             Assert.Equal((string)Call("GetHostsFilename"), File.ReadAllText(recorded));
         }
+
+        [Fact]
+        public void ExitAnsweredNoCommentsEveryAddressAndHidesTheIcon() {
+            string hosts = "# Dev\n10.0.0.10 dev.test\n";
+            Start(hosts);
+            AnswerNextBox("Yes");
+            Item("exitToolStripMenuItem").PerformClick();
+            Application.DoEvents();
+            Assert.Contains("Keep current host configuration ?", boxTexts);
+            Assert.Equal(hosts, File.ReadAllText(hostsFile));
+
+            AnswerNextBox("No");
+            Item("exitToolStripMenuItem").PerformClick();
+            Application.DoEvents();
+
+            Assert.Equal("# Dev\r\n#10.0.0.10 dev.test\r\n", File.ReadAllText(hostsFile));
+            Assert.False(((NotifyIcon)Field("trayHosts")).Visible);
+        }
     }
 }
