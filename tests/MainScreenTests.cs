@@ -20,8 +20,9 @@ namespace HostSwitcher.Tests {
         private readonly List<string> boxTexts = new List<string>();
 
         public MainScreenTests() {
-            Directory.CreateDirectory(Path.Combine(workDirectory, "drivers\\etc"));
-            hostsFile = Path.Combine(Path.Combine(workDirectory, "drivers\\etc"), "hosts");
+            string etcDirectory = Path.Combine(workDirectory, "drivers\\etc");
+            Directory.CreateDirectory(etcDirectory);
+            hostsFile = Path.Combine(etcDirectory, "hosts");
             Environment.CurrentDirectory = workDirectory;
         }
 
@@ -58,6 +59,16 @@ namespace HostSwitcher.Tests {
 
         private ToolStripMenuItem Item(string name) {
             return (ToolStripMenuItem)Items().First(item => item.Name == name);
+        }
+
+        /// <summary>
+        /// Pumps the form's messages until done, for at most 8 seconds.
+        /// </summary>
+        private void WaitUntil(Func<bool> done) {
+            Stopwatch watch = Stopwatch.StartNew();
+            while(!done() && watch.ElapsedMilliseconds < 8000) {
+                Application.DoEvents();
+            }
         }
 
         private void MouseUp(string name, MouseButtons button) {
@@ -129,10 +140,7 @@ namespace HostSwitcher.Tests {
             Start("# Dev\n#10.0.0.10 dev.test\n");
 
             File.AppendAllText(hostsFile, "# New\n10.0.0.50 new.test\n");
-            Stopwatch watch = Stopwatch.StartNew();
-            while(!Items().Any(item => item.Name == "10.0.0.50") && watch.ElapsedMilliseconds < 8000) {
-                Application.DoEvents();
-            }
+            WaitUntil(() => Items().Any(item => item.Name == "10.0.0.50"));
 
             Assert.True(Item("10.0.0.50").Checked);
             Assert.False(Item("").Checked);
@@ -157,10 +165,7 @@ namespace HostSwitcher.Tests {
             try {
                 Start("# Dev\n10.0.0.10 dev.test\n");
                 Item("viewHostsToolStripMenuItem").PerformClick();
-                Stopwatch watch = Stopwatch.StartNew();
-                while(!File.Exists(recorded) && watch.ElapsedMilliseconds < 5000) {
-                    System.Threading.Thread.Sleep(50);
-                }
+                WaitUntil(() => File.Exists(recorded));
             } finally {
                 Environment.SetEnvironmentVariable("PATH", path);
             }
