@@ -99,6 +99,7 @@ namespace HostSwitcher {
         public struct stHost {
             public string HostDescription;
             public string HostComment;
+            public string HostName;
             public string IP;
             public bool Selected;
         }
@@ -157,6 +158,7 @@ namespace HostSwitcher {
                             stHost oHost = new stHost();
                             oHost.HostDescription = hostDescription;
                             oHost.HostComment = comment;
+                            oHost.HostName = hostName;
                             oHost.IP = hostIP;
                             oHost.Selected = hostSelected;
                             lstHosts.Add(oHost);
@@ -200,6 +202,7 @@ namespace HostSwitcher {
                             stHost oHost = new stHost();
                             oHost.HostDescription = hostDescription;
                             oHost.HostComment = comment;
+                            oHost.HostName = hostName;
                             oHost.IP = hostIP;
                             oHost.Selected = hostSelected;
                             lstHosts.Add(oHost);
@@ -247,7 +250,7 @@ namespace HostSwitcher {
                     ToolStripMenuItem hostItem = new ToolStripMenuItem();
                     hostItem.Name = host.IP;
                     hostItem.Text = host.HostDescription;
-                    hostItem.Tag = host.HostComment;
+                    hostItem.Tag = host.HostName;
                     hostItem.Checked = host.Selected;
                     hostItem.MouseUp += new MouseEventHandler(menuItem_MouseUp);
                     cmsHosts.Items.Add(hostItem);
@@ -280,15 +283,17 @@ namespace HostSwitcher {
         }
 
         /// <summary>
-        /// Left click activates the item's IP in the file and moves the single check mark to it;
-        /// right click copies a host name to the clipboard.
+        /// Left click activates the item's IP in the file and moves the single check mark to it,
+        /// unless the file could not be updated; right click copies a host name to the clipboard.
         /// </summary>
         private void menuItem_MouseUp(object sender, MouseEventArgs e) {
             try {
                 if(e.Button == MouseButtons.Left) {
                     ToolStripMenuItem menuItem = (ToolStripMenuItem)sender;
                     string ipHost = menuItem.Name;
-                    UpdateHosts(ipHost);
+                    if(!UpdateHosts(ipHost)) {
+                        return;
+                    }
                     foreach(ToolStripItem item in cmsHosts.Items) {
                         // Exact type test, so separators are skipped while View and Exit are
                         // unchecked along with the host items.
@@ -307,14 +312,14 @@ namespace HostSwitcher {
         }
 
         /// <summary>
-        /// Falls back to the item text when Tag holds no "."; otherwise scans back from the first
-        /// "." to the preceding space and keeps the text up to the next space.
+        /// Falls back to the item text when Tag holds no host name; otherwise scans back from the
+        /// first "." to the preceding space and keeps the text up to the next space.
         /// </summary>
         private string GetHostAddress(ToolStripMenuItem menuItem) {
             string hostAddress = menuItem.Text;
             try {
                 string description = (menuItem.Tag as string);
-                if(!string.IsNullOrEmpty(description) && description.IndexOf(".") > -1) {
+                if(!string.IsNullOrEmpty(description)) {
                     int index = 0;
                     index = description.IndexOf(".");
                     while(index >= 0) {
@@ -336,10 +341,11 @@ namespace HostSwitcher {
 
         /// <summary>
         /// Lines starting with "#" plus the IP are uncommented, active lines not containing the IP
-        /// are commented, and all others pass through unchanged. An empty ipHost comments every
-        /// active line. Line endings are rewritten as CRLF.
+        /// are commented, and all others pass through unchanged; the IP counts only whole, so
+        /// 10.0.0.1 does not match 10.0.0.10. An empty ipHost comments every active line. Line
+        /// endings are rewritten as CRLF. Returns false when the file could not be updated.
         /// </summary>
-        private void UpdateHosts(string ipHost) {
+        private bool UpdateHosts(string ipHost) {
             try {
                 StringBuilder newHost = new StringBuilder();
                 FileInfo hostFile = new FileInfo(GetHostsFilename());
@@ -347,10 +353,10 @@ namespace HostSwitcher {
                 while(!reader.EndOfStream) {
                     string line = reader.ReadLine();
 
-                    if(!string.IsNullOrEmpty(ipHost) && line.Contains(ipHost) && line.StartsWith("#" + ipHost)) {
+                    if(!string.IsNullOrEmpty(ipHost) && Regex.IsMatch(line, "^#" + Regex.Escape(ipHost) + "(?![\\w.:])")) {
                         line = line.Substring(1);
 
-                    } else if(string.IsNullOrEmpty(ipHost) || !line.Contains(ipHost)) {
+                    } else if(string.IsNullOrEmpty(ipHost) || !Regex.IsMatch(line, "(?<![\\w.:])" + Regex.Escape(ipHost) + "(?![\\w.:])")) {
                         if(StartWithNumber(line)) {
                             line = "#" + line;
                         }
@@ -363,13 +369,18 @@ namespace HostSwitcher {
                 // The watcher is paused while writing so this update does not retrigger a menu
                 // rebuild; the write usually needs elevated rights and fails otherwise.
                 fileWatcher.EnableRaisingEvents = false;
-                TextWriter newFile = new StreamWriter(GetHostsFilename());
-                newFile.Write(newHost.ToString());
-                newFile.Flush();
-                newFile.Close();
-                fileWatcher.EnableRaisingEvents = true;
+                try {
+                    TextWriter newFile = new StreamWriter(GetHostsFilename());
+                    newFile.Write(newHost.ToString());
+                    newFile.Flush();
+                    newFile.Close();
+                } finally {
+                    fileWatcher.EnableRaisingEvents = true;
+                }
+                return true;
             } catch(Exception ex) {
                 MessageBox.Show("Error updating hosts file: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
         }
         #endregion

@@ -106,11 +106,11 @@ namespace HostSwitcher.Tests {
 
         [Fact]
         public void LeftClickOnHostActivatesOnlyItsIp() {
-            Start("# Dev\n10.0.0.10 dev.test\n# QA\n#10.0.0.20 qa.test\n::1 ip6\n");
+            Start("# Dev\n10.0.0.10 dev.test\n# QA\n#10.0.0.20 qa.test\n#10.0.0.200 old.test\n10.0.0.201 new.test\n::1 ip6\n");
 
             MouseUp("10.0.0.20", MouseButtons.Left);
 
-            Assert.Equal("# Dev\r\n#10.0.0.10 dev.test\r\n# QA\r\n10.0.0.20 qa.test\r\n::1 ip6\r\n", File.ReadAllText(hostsFile));
+            Assert.Equal("# Dev\r\n#10.0.0.10 dev.test\r\n# QA\r\n10.0.0.20 qa.test\r\n#10.0.0.200 old.test\r\n#10.0.0.201 new.test\r\n::1 ip6\r\n", File.ReadAllText(hostsFile));
             Assert.Equal(new[] { "10.0.0.20" }, Items().OfType<ToolStripMenuItem>().Where(item => item.Checked).Select(item => item.Name));
         }
 
@@ -125,14 +125,14 @@ namespace HostSwitcher.Tests {
         }
 
         [Fact]
-        public void RightClickCopiesTheDottedNameOrElseTheText() {
-            Start("#10.0.0.20 qa.test # QA box qa.example.test for testers\n# Dev\n10.0.0.10 dev.test\n");
+        public void RightClickCopiesTheHostName() {
+            Start("#10.0.0.20 qa.test # QA box qa.example.test for testers\n# Dev\n10.0.0.10 dev\n");
 
             MouseUp("10.0.0.20", MouseButtons.Right);
-            Assert.Equal("qa.example.test", Clipboard.GetText());
+            Assert.Equal("qa.test", Clipboard.GetText());
 
             MouseUp("10.0.0.10", MouseButtons.Right);
-            Assert.Equal("Dev [dev.test at 10.0.0.10]", Clipboard.GetText());
+            Assert.Equal("dev", Clipboard.GetText());
         }
 
         [Fact]
