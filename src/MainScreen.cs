@@ -98,7 +98,6 @@ namespace HostSwitcher {
         /// </summary>
         public struct stHost {
             public string HostDescription;
-            public string HostComment;
             public string HostName;
             public string IP;
             public bool Selected;
@@ -157,7 +156,6 @@ namespace HostSwitcher {
                         if(!existHost && !string.IsNullOrEmpty(hostIP) && !string.IsNullOrEmpty(hostName)) {
                             stHost oHost = new stHost();
                             oHost.HostDescription = hostDescription;
-                            oHost.HostComment = comment;
                             oHost.HostName = hostName;
                             oHost.IP = hostIP;
                             oHost.Selected = hostSelected;
@@ -201,7 +199,6 @@ namespace HostSwitcher {
                         if(!existHost && !string.IsNullOrEmpty(hostIP) && !string.IsNullOrEmpty(hostName)) {
                             stHost oHost = new stHost();
                             oHost.HostDescription = hostDescription;
-                            oHost.HostComment = comment;
                             oHost.HostName = hostName;
                             oHost.IP = hostIP;
                             oHost.Selected = hostSelected;
@@ -350,13 +347,15 @@ namespace HostSwitcher {
                 StringBuilder newHost = new StringBuilder();
                 FileInfo hostFile = new FileInfo(GetHostsFilename());
                 StreamReader reader = hostFile.OpenText();
+                // Not followed by another address character, so 10.0.0.1 is not read in 10.0.0.10.
+                string wholeIP = Regex.Escape(ipHost) + "(?![\\w.:])";
                 while(!reader.EndOfStream) {
                     string line = reader.ReadLine();
 
-                    if(!string.IsNullOrEmpty(ipHost) && Regex.IsMatch(line, "^#" + Regex.Escape(ipHost) + "(?![\\w.:])")) {
+                    if(!string.IsNullOrEmpty(ipHost) && Regex.IsMatch(line, "^#" + wholeIP)) {
                         line = line.Substring(1);
 
-                    } else if(string.IsNullOrEmpty(ipHost) || !Regex.IsMatch(line, "(?<![\\w.:])" + Regex.Escape(ipHost) + "(?![\\w.:])")) {
+                    } else if(string.IsNullOrEmpty(ipHost) || !Regex.IsMatch(line, "(?<![\\w.:])" + wholeIP)) {
                         if(StartWithNumber(line)) {
                             line = "#" + line;
                         }
