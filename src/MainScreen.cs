@@ -230,18 +230,18 @@ namespace HostSwitcher {
 
                 cmsHosts.Items.Clear();
 
-                ToolStripMenuItem fromFile = new ToolStripMenuItem();
+                ToolStripMenuItem noHostsItem = new ToolStripMenuItem();
                 // The empty Name means selecting this item sends an empty IP to UpdateHosts, which
                 // comments out every address line.
-                fromFile.Name = "";
-                fromFile.Text = "[No hosts]";
-                fromFile.Checked = noHosts;
-                fromFile.MouseUp += new MouseEventHandler(menuItem_MouseUp);
-                cmsHosts.Items.Add(fromFile);
+                noHostsItem.Name = "";
+                noHostsItem.Text = "[No hosts]";
+                noHostsItem.Checked = noHosts;
+                noHostsItem.MouseUp += new MouseEventHandler(menuItem_MouseUp);
+                cmsHosts.Items.Add(noHostsItem);
 
-                ToolStripSeparator sepFile = new ToolStripSeparator();
-                sepFile.Size = new System.Drawing.Size(149, 6);
-                cmsHosts.Items.Add(sepFile);
+                ToolStripSeparator sepNoHosts = new ToolStripSeparator();
+                sepNoHosts.Size = new System.Drawing.Size(149, 6);
+                cmsHosts.Items.Add(sepNoHosts);
 
                 foreach(stHost host in lstHosts) {
                     ToolStripMenuItem hostItem = new ToolStripMenuItem();
