@@ -315,17 +315,16 @@ namespace HostSwitcher {
         private string GetHostAddress(ToolStripMenuItem menuItem) {
             string hostAddress = menuItem.Text;
             try {
-                string description = (menuItem.Tag as string);
-                if(!string.IsNullOrEmpty(description)) {
-                    int index = 0;
-                    index = description.IndexOf(".");
+                string hostName = menuItem.Tag as string;
+                if(!string.IsNullOrEmpty(hostName)) {
+                    int index = hostName.IndexOf(".");
                     while(index >= 0) {
-                        if(description[index] == ' ') {
+                        if(hostName[index] == ' ') {
                             break;
                         }
                         index--;
                     }
-                    hostAddress = description.Substring(index + 1);
+                    hostAddress = hostName.Substring(index + 1);
                     if(hostAddress.IndexOf(" ") > -1) {
                         hostAddress = hostAddress.Substring(0, hostAddress.IndexOf(" ")).Trim();
                     }
