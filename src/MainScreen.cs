@@ -391,7 +391,7 @@ namespace HostSwitcher {
                 // "hosts".
                 fileWatcher = new System.IO.FileSystemWatcher(GetHostsPath());
                 fileWatcher.Changed += new System.IO.FileSystemEventHandler(fileWatcher_Changed);
-                fileWatcher.NotifyFilter = ((((System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.DirectoryName) | System.IO.NotifyFilters.LastWrite)));
+                fileWatcher.NotifyFilter = System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.DirectoryName | System.IO.NotifyFilters.LastWrite;
                 fileWatcher.EnableRaisingEvents = true;
                 fileWatcher.Filter = "hosts";
             } catch(Exception ex) {
