@@ -451,13 +451,11 @@ namespace HostSwitcher {
         /// </summary>
         private string GetHostsPath() {
             string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
-            string hostFile = Path.Combine(path, "drivers\\etc");
-            return hostFile;
+            return Path.Combine(path, "drivers\\etc");
         }
 
         private string GetHostsFilename() {
-            string hostFile = Path.Combine(GetHostsPath(), "hosts");
-            return hostFile;
+            return Path.Combine(GetHostsPath(), "hosts");
         }
 
         /// <summary>
@@ -465,16 +463,14 @@ namespace HostSwitcher {
         /// not treated as addresses.
         /// </summary>
         private bool StartWithNumber(string str) {
-            Regex checkWords = new Regex("^\\d{1}");
-            return checkWords.IsMatch(str);
+            return Regex.IsMatch(str, "^\\d{1}");
         }
 
         /// <summary>
         /// Matches an address commented out with a single "#" and no space before the digit.
         /// </summary>
         private bool StartWithNumberCommented(string str) {
-            Regex checkWords = new Regex("^#{1}\\d{1}");
-            return checkWords.IsMatch(str);
+            return Regex.IsMatch(str, "^#{1}\\d{1}");
         }
         #endregion
     }
