@@ -165,7 +165,7 @@ namespace HostSwitcher {
                                 noHosts = false;
                             }
                         }
-                    } else if(((StartWithNumberCommented(lstHostFile[i])) || (StartWithNumber(lstHostFile[i]))) && (i - 1 < 0 || !lstHostFile[i - 1].StartsWith("# "))) {
+                    } else if((StartWithNumberCommented(lstHostFile[i]) || StartWithNumber(lstHostFile[i])) && (i - 1 < 0 || !lstHostFile[i - 1].StartsWith("# "))) {
                         string hostIP = lstHostFile[i].Replace("#", "");
                         if(hostIP.IndexOf(" ") > -1) {
                             hostIP = hostIP.Substring(0, hostIP.IndexOf(" "));
